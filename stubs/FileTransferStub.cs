@@ -124,7 +124,7 @@ namespace DentalShareServiceInterface.Stubs
       JobInfo info = new JobInfo(Guid.NewGuid().ToString("N"), null, file.Name, file.FullName, project, login, recipient, file.LastWriteTime.ToFileTime(), size, false);
       lock (sync)
       {
-        Job job = new Job(info, login, domain, passwd);
+        Job job = new Job(info, domain, passwd);
         jobs.Add(job);
         Run(job);
       }
@@ -197,7 +197,7 @@ namespace DentalShareServiceInterface.Stubs
       info.Reason = null;
       Account recipient = FindAccount(info.Recipient);
       if (domain != job.Domain) Fail(info, new ServerUnreachableFault(job.Domain).Message);
-      else if (FindAccount(job.Login, job.Password) == null) Fail(info, AuthenticationFault.MESSAGE);
+      else if (FindAccount(info.Sender, job.Password) == null) Fail(info, AuthenticationFault.MESSAGE);
       else if (recipient == null) Fail(info, string.Format("Recipient {0} is unknown", info.Recipient));
       else
       {
@@ -296,7 +296,7 @@ namespace DentalShareServiceInterface.Stubs
     private Job FindOwnJob(string login, string domain, string passwd, string fileid)
     {
       Job job = FindJob(fileid);
-      if ((job.Login != login) || (job.Domain != domain) || (job.Password != passwd))
+      if ((job.Info.Sender != login) || (job.Domain != domain) || (job.Password != passwd))
         throw new FaultException<WrongUserFault>(new WrongUserFault(), WrongUserFault.MESSAGE);
       return job;
     }
@@ -351,20 +351,18 @@ namespace DentalShareServiceInterface.Stubs
     //-----------------------------------------------------------
 
     /// <summary>
-    /// A job with the credentials and domain of the account that queued it.
+    /// A job with the password and domain of the account that queued it, whose login is its Sender.
     /// </summary>
     private class Job
     {
       public readonly JobInfo Info;
-      public readonly string Login;
       public readonly string Domain;
       public readonly string Password;
 
 
-      public Job(JobInfo info, string login, string domain, string password)
+      public Job(JobInfo info, string domain, string password)
       {
         Info = info;
-        Login = login;
         Domain = domain;
         Password = password;
       }
