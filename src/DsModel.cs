@@ -339,9 +339,9 @@ namespace DentalShareServiceInterface
       {
         string result;
         if (RetryLevel > 0)
-          result = string.Format("{0:32}  ({1}), retry #{2}", Filename, Status, RetryLevel);
+          result = string.Format("{0,-32}  ({1}), retry #{2}", Filename, Status, RetryLevel);
         else
-          result = string.Format("{0:32}  ({1})", Filename, Status);
+          result = string.Format("{0,-32}  ({1})", Filename, Status);
         return result;
       }
     }

@@ -137,9 +137,9 @@ namespace DentalShareServiceInterface.Tests
     {
       JobInfo job = NewJob();
       job.Status = "Failed";
-      Assert.Equal("scan.stl  (Failed)", job.Summary);
+      Assert.Equal("scan.stl".PadRight(32) + "  (Failed)", job.Summary);
       job.RetryLevel = 2;
-      Assert.Equal("scan.stl  (Failed), retry #2", job.Summary);
+      Assert.Equal("scan.stl".PadRight(32) + "  (Failed), retry #2", job.Summary);
     }
   }
 }
