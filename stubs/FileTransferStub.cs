@@ -29,7 +29,6 @@ namespace DentalShareServiceInterface.Stubs
     private readonly string[] dongles;
     private readonly List<Account> accounts = new List<Account>();
     private readonly List<Job> jobs = new List<Job>();
-    private string selectedDongle;
 
 
     public FileTransferStub(string domain, params string[] dongles)
@@ -98,9 +97,7 @@ namespace DentalShareServiceInterface.Stubs
 
     public bool SelectDongle(string dongleId)
     {
-      if (!dongles.Contains(dongleId)) return false;
-      selectedDongle = dongleId;
-      return true;
+      return dongles.Contains(dongleId);
     }
 
 
