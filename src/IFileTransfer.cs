@@ -20,7 +20,7 @@ namespace DentalShareServiceInterface
   /// AuthenticationFault are listed next to DentalShareFault so each can be received as its own
   /// type.
   /// </summary>
-  [ServiceContractAttribute(Namespace = "http://svc.dentalshare.welnodor.com/")]
+  [ServiceContract(Namespace = "http://svc.dentalshare.welnodor.com/")]
   public interface IFileTransfer
   {
     /// <summary>
