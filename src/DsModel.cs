@@ -337,12 +337,10 @@ namespace DentalShareServiceInterface
     {
       get
       {
-        string result;
         if (RetryLevel > 0)
-          result = string.Format("{0,-32}  ({1}), retry #{2}", Filename, Status, RetryLevel);
+          return string.Format("{0,-32}  ({1}), retry #{2}", Filename, Status, RetryLevel);
         else
-          result = string.Format("{0,-32}  ({1})", Filename, Status);
-        return result;
+          return string.Format("{0,-32}  ({1})", Filename, Status);
       }
     }
     public string Filename { get { return filename; } }
