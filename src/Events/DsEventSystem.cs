@@ -143,7 +143,7 @@ namespace DentalShareServiceInterface.Events
   //-----------------------------------------------------------
 
 
-  public delegate void ProgressChanged(UploadProgress the);
+  public delegate void ProgressChanged(UploadProgress progress);
 
 
   [Serializable]
@@ -294,8 +294,8 @@ namespace DentalShareServiceInterface.Events
 
     public void UpdateUpload(long encryptedLen, long uploadLen)
     {
-      // -1L converts to -1.0, which leaves UploadRate unchanged.
-      UpdateUpload(encryptedLen, uploadLen, -1L);
+      // Passes -1.0 so the stored upload rate stays unchanged.
+      UpdateUpload(encryptedLen, uploadLen, -1.0);
     }
 
     /// <summary>
