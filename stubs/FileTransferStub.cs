@@ -208,7 +208,6 @@ namespace DentalShareServiceInterface.Stubs
           zip.Write(data, 0, data.Length);
         }
         progress.UpdateCompress(data.Length, packed.Length);
-        progress.UpdateUpload(packed.Length, packed.Length);
         progress.UploadFinished(packed.Length);
         recipient.Received.Add(packed.ToArray());
         info.Status = "Finished";
